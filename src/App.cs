@@ -27,7 +27,7 @@ internal class Settings
     public bool LockSync { get; set; } = false;
     public bool ClockAllScreens { get; set; } = true;
     public bool PauseFullscreen { get; set; } = true;
-    public bool PauseOnBattery { get; set; } = false;
+    public bool PauseOnBattery { get; set; } = true;
     public bool PauseMaximized { get; set; } = false;
 
     // Playlist: rotate through a folder of wallpapers on a timer.
@@ -110,7 +110,7 @@ internal class App : ApplicationContext
 
     public event Action? Changed;
 
-    public IReadOnlyList<(string, string, bool)> Shortcuts => hotkeys.List;
+    public IReadOnlyList<(string Group, string Label, bool On)> Shortcuts => hotkeys.List;
 
     public App(bool showWindow, EventWaitHandle showSignal, EventWaitHandle quitSignal)
     {
@@ -247,7 +247,7 @@ internal class App : ApplicationContext
     {
         Native.SHQueryUserNotificationState(out int state);
         bool onBattery = System.Windows.Forms.SystemInformation.PowerStatus.PowerLineStatus == System.Windows.Forms.PowerLineStatus.Offline;
-        IntPtr fg = Native.GetForegroundWindow();
+        nint fg = Native.GetForegroundWindow();
         Native.GetWindowThreadProcessId(fg, out uint fgPid);
         // Only a maximized window of another process on the primary screen counts; this app's own
         // windows and a null foreground handle never pause the wallpaper.

@@ -26,8 +26,9 @@ static class Installer
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "Programs", "DesktopStyler");
     public static string InstalledExe => Path.Combine(InstallDir, "DesktopStyler.exe");
-    static string StartMenuLink => Path.Combine(Environment.GetFolderPath(
-        Environment.SpecialFolder.Programs), "Astra Desk.lnk");
+    // The per-user Start menu's Programs folder, spelled out since Mono has no SpecialFolder.Programs.
+    internal static string StartMenuLink => Path.Combine(Environment.GetFolderPath(
+        Environment.SpecialFolder.ApplicationData), "Microsoft", "Windows", "Start Menu", "Programs", "Astra Desk.lnk");
     static string DesktopLink => Path.Combine(Environment.GetFolderPath(
         Environment.SpecialFolder.DesktopDirectory), "Astra Desk.lnk");
     const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\DesktopStyler";

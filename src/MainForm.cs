@@ -456,7 +456,7 @@ internal class MainForm : Form
             Task<string> js(string code) => cw.ExecuteScriptAsync(code);
             async Task shot(string name)
             {
-                await using var f = File.Create(Path.Combine(UiTestDir!, name + ".png"));
+                using var f = File.Create(Path.Combine(UiTestDir!, name + ".png"));
                 await cw.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, f);
             }
 

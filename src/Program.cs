@@ -70,7 +70,7 @@ static class Program
 
         Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         Application.EnableVisualStyles();
-        try { Application.Run(new App(startVisible: !args.Contains("--tray"), show, quit)); }
+        try { Application.Run(new App(showWindow: !args.Contains("--tray"), show, quit)); }
         finally { Taskbar.Unhide(); }
     }
 

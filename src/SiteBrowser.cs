@@ -88,7 +88,7 @@ internal class SiteBrowser : Form
             await Task.Delay(6000);
             if (MainForm.UiTestDir != null)
             {
-                await using FileStream shot = File.Create(System.IO.Path.Combine(MainForm.UiTestDir, "moewalls-after-click.png"));
+                using FileStream shot = File.Create(System.IO.Path.Combine(MainForm.UiTestDir, "moewalls-after-click.png"));
                 await b.web.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, shot);
             }
             // The two-minute wait covers the whole download after the click; the first of

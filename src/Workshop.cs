@@ -103,7 +103,7 @@ internal static class Workshop
         var url = q.Length == 0
             ? $"https://api.pexels.com/videos/popular?per_page=24&page={page}&min_width=1920"
             : $"https://api.pexels.com/videos/search?query={Uri.EscapeDataString(q)}&per_page=24&page={page}&orientation=landscape";
-        using var req = new HttpRequestMessage(HttpMethod.Get, url);
+        using var req = new HttpRequestMessage(HttpMethod.Get, Api(url));
         req.Headers.TryAddWithoutValidation("Authorization", key);
         return ParsePexels(await GetJson(req));
     }
@@ -117,7 +117,7 @@ internal static class Workshop
                   + $"?q={Uri.EscapeDataString(q)}"
                   + "&categories=010&purity=100&atleast=1920x1080&ratios=16x9,16x10"
                   + $"&sorting={(q.Length == 0 ? "toplist&topRange=1M" : "relevance")}&page={page}";
-        using var req = new HttpRequestMessage(HttpMethod.Get, url);
+        using var req = new HttpRequestMessage(HttpMethod.Get, Api(url));
         return ParseWallhaven(await GetJson(req), q);
     }
 
@@ -171,11 +171,17 @@ internal static class Workshop
             return c.items;
 
         var url = $"https://pixabay.com/api/videos/?key={Uri.EscapeDataString(key)}&q={Uri.EscapeDataString(q)}&per_page=24&page={page}&safesearch=true&order=popular";
-        using var req = new HttpRequestMessage(HttpMethod.Get, url);
+        using var req = new HttpRequestMessage(HttpMethod.Get, Api(url));
         var items = ParsePixabay(await GetJson(req));
         pixabayCache[cacheKey] = (DateTime.UtcNow, items);
         return items;
     }
+
+    // DESKTOPSTYLER_WORKSHOP_URL (scheme://host:port), when set, takes every API request in
+    // place of the real host; path and query stay as they are.
+    private static string Api(string url) =>
+        Environment.GetEnvironmentVariable("DESKTOPSTYLER_WORKSHOP_URL") is { Length: > 0 } b
+            ? Regex.Replace(url, "^https://[^/]+", b.TrimEnd('/')) : url;
 
     // One round trip; a failed response becomes an exception with a short,
     // user-facing message.

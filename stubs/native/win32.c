@@ -1,0 +1,268 @@
+/*
+ * Stand-in for Windows' user32, shell32, kernel32, powrprof and dwmapi off Windows: the Win32 calls
+ * of src/Native.cs, answered on the X server of $DISPLAY (a window handle is an X window id, a
+ * top-level window is a child of the root) or as a Windows with no shell or power plan would.
+ */
+#include <X11/Xlib.h>
+#include <X11/extensions/scrnsaver.h>
+#include <pthread.h>
+#include <stdint.h>
+#include <stdlib.h>
+#include <time.h>
+#include <unistd.h>
+
+typedef intptr_t HWND;
+typedef struct { int32_t left, top, right, bottom; } RECT;
+typedef struct { uint32_t cbSize, dwTime; } LASTINPUTINFO;
+
+static Display *dpy;
+static XErrorHandler prev;
+
+/* A bad window id is the caller's mistake to answer with 0, not a reason for Xlib to exit. */
+static int onerr(Display *d, XErrorEvent *e) { return d == dpy || !prev ? 0 : prev(d, e); }
+
+static void open_display(void) { XInitThreads(); dpy = XOpenDisplay(NULL); }
+
+static Display *X(void)
+{
+    static pthread_once_t once = PTHREAD_ONCE_INIT;
+    pthread_once(&once, open_display);
+    if (dpy) { XErrorHandler h = XSetErrorHandler(onerr); if (h != onerr) prev = h; }
+    return dpy;
+}
+
+static Window parent(Display *d, Window w)
+{
+    Window r, p = 0, *kids = NULL;
+    unsigned n;
+    if (!XQueryTree(d, w, &r, &p, &kids, &n)) return 0;
+    if (kids) XFree(kids);
+    return p;
+}
+
+static Window toplevel(Display *d, Window w)
+{
+    Window p;
+    while (w && (p = parent(d, w)) && p != DefaultRootWindow(d)) w = p;
+    return w;
+}
+
+/* The property on the window or its nearest ancestor that has it; XFree the result. */
+static unsigned char *prop(Display *d, Window w, const char *name)
+{
+    Atom a = XInternAtom(d, name, False), type;
+    int format;
+    unsigned long n, after;
+    unsigned char *v = NULL;
+    for (; w && w != DefaultRootWindow(d); w = parent(d, w))
+    {
+        if (XGetWindowProperty(d, w, a, 0, 1024, False, AnyPropertyType, &type, &format, &n, &after, &v) != Success) return NULL;
+        if (v && n) return v;
+        if (v) XFree(v);
+        v = NULL;
+    }
+    return NULL;
+}
+
+static int to16(const unsigned char *s, uint16_t *out, int max)
+{
+    int n = 0;
+    while (*s && n < max - 1)
+    {
+        uint32_t c = *s++;
+        int k = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0 ? 1 : 0;
+        c &= k ? 0x3F >> k : 0x7F;
+        while (k-- && (*s & 0xC0) == 0x80) c = c << 6 | (*s++ & 0x3F);
+        if (c < 0x10000) out[n++] = c;
+        else if (n < max - 2) { out[n++] = 0xD7C0 + (c >> 10); out[n++] = 0xDC00 | (c & 0x3FF); }
+        else break;
+    }
+    if (max > 0) out[n] = 0;
+    return n;
+}
+
+static char *to8(const uint16_t *s)
+{
+    size_t n = 0;
+    while (s[n]) n++;
+    char *o = malloc(3 * n + 1), *p = o;
+    for (; *s; s++)
+    {
+        uint32_t c = *s;
+        if (c >= 0xD800 && c < 0xDC00 && s[1] >= 0xDC00 && s[1] < 0xE000) c = 0x10000 + ((c - 0xD800) << 10) + (*++s - 0xDC00);
+        if (c < 0x80) *p++ = c;
+        else if (c < 0x800) *p++ = 0xC0 | c >> 6, *p++ = 0x80 | (c & 0x3F);
+        else if (c < 0x10000) *p++ = 0xE0 | c >> 12, *p++ = 0x80 | (c >> 6 & 0x3F), *p++ = 0x80 | (c & 0x3F);
+        else *p++ = 0xF0 | c >> 18, *p++ = 0x80 | (c >> 12 & 0x3F), *p++ = 0x80 | (c >> 6 & 0x3F), *p++ = 0x80 | (c & 0x3F);
+    }
+    *p = 0;
+    return o;
+}
+
+/* user32 */
+
+HWND GetForegroundWindow(void)
+{
+    Display *d = X();
+    Window w = 0;
+    int revert;
+    if (d) XGetInputFocus(d, &w, &revert);
+    return w == PointerRoot ? 0 : w;
+}
+
+int SetForegroundWindow(HWND h)
+{
+    Display *d = X();
+    if (!d) return 0;
+    XRaiseWindow(d, toplevel(d, h));
+    XSetInputFocus(d, h, RevertToParent, CurrentTime);
+    XSync(d, False);
+    return 1;
+}
+
+uint32_t GetWindowThreadProcessId(HWND h, uint32_t *pid)
+{
+    Display *d = X();
+    unsigned char *v = d ? prop(d, h, "_NET_WM_PID") : NULL;
+    *pid = v ? *(unsigned long *)v : 0;
+    if (v) XFree(v);
+    return d ? 1 : 0;
+}
+
+int IsZoomed(HWND h) { return 0; }
+int IsIconic(HWND h) { return 0; }
+
+int IsWindowVisible(HWND h)
+{
+    Display *d = X();
+    XWindowAttributes a;
+    return d && h && XGetWindowAttributes(d, h, &a) && a.map_state == IsViewable;
+}
+
+int EnumWindows(int (*proc)(HWND, intptr_t), intptr_t param)
+{
+    Display *d = X();
+    Window r, p, *kids = NULL;
+    unsigned n;
+    if (!d || !XQueryTree(d, DefaultRootWindow(d), &r, &p, &kids, &n)) return 0;
+    while (n > 0 && proc(kids[--n], param)) ;   /* XQueryTree lists bottom first */
+    if (kids) XFree(kids);
+    return 1;
+}
+
+int GetWindowTextW(HWND h, uint16_t *text, int max)
+{
+    Display *d = X();
+    unsigned char *v;
+    if (max > 0) text[0] = 0;
+    if (!d || !h || !((v = prop(d, h, "_NET_WM_NAME")) || (v = prop(d, h, "WM_NAME")))) return 0;
+    int n = to16(v, text, max);
+    XFree(v);
+    return n;
+}
+
+int GetWindowRect(HWND h, RECT *rc)
+{
+    Display *d = X();
+    XWindowAttributes a;
+    Window c;
+    int x, y;
+    if (!d || !h || !XGetWindowAttributes(d, h, &a)) return 0;
+    XTranslateCoordinates(d, h, a.root, 0, 0, &x, &y, &c);
+    *rc = (RECT){ x, y, x + a.width, y + a.height };
+    return 1;
+}
+
+int MoveWindow(HWND h, int x, int y, int width, int height, int repaint)
+{
+    Display *d = X();
+    XWindowAttributes a, ta;
+    Window t, c;
+    int ox, oy;
+    if (!d || !h || !XGetWindowAttributes(d, h, &a)) return 0;
+    t = toplevel(d, h);
+    XGetWindowAttributes(d, t, &ta);
+    XTranslateCoordinates(d, h, t, 0, 0, &ox, &oy, &c);
+    XMoveResizeWindow(d, t, x - ox, y - oy, width + ta.width - a.width, height + ta.height - a.height);
+    XSync(d, False);
+    return 1;
+}
+
+int ShowWindow(HWND h, int cmd)
+{
+    Display *d = X();
+    int was = IsWindowVisible(h);
+    if (!d || !h) return 0;
+    if (cmd == 0) XUnmapWindow(d, toplevel(d, h));
+    else if (cmd == 1 || cmd == 5 || cmd == 9) XMapWindow(d, toplevel(d, h));
+    XSync(d, False);
+    return was;
+}
+
+HWND FindWindowW(const uint16_t *cls, const uint16_t *title) { return 0; }
+HWND FindWindowExW(HWND parent, HWND after, const uint16_t *cls, const uint16_t *title) { return 0; }
+HWND SetParent(HWND child, HWND parent) { return 0; }
+intptr_t SendMessageA(HWND h, uint32_t msg, intptr_t w, intptr_t l) { return 0; }
+int PostMessageA(HWND h, uint32_t msg, intptr_t w, intptr_t l) { return 1; }
+
+intptr_t SendMessageTimeoutW(HWND h, uint32_t msg, intptr_t w, const uint16_t *l, uint32_t flags, uint32_t timeout, intptr_t *result)
+{
+    *result = 0;
+    return 1;
+}
+
+int RegisterHotKey(HWND h, int id, uint32_t modifiers, uint32_t key) { return 1; }
+int UnregisterHotKey(HWND h, int id) { return 1; }
+void keybd_event(uint8_t key, uint8_t scan, uint32_t flags, intptr_t extra) {}
+int LockWorkStation(void) { return 1; }
+int SystemParametersInfoW(uint32_t action, uint32_t param, void *pv, uint32_t winIni) { return 1; }
+
+/* kernel32 */
+
+uint32_t GetTickCount(void)
+{
+    struct timespec t;
+    clock_gettime(CLOCK_MONOTONIC, &t);
+    return t.tv_sec * 1000u + t.tv_nsec / 1000000;
+}
+
+/* The tick of the last input: the X idle time taken from the tick count, kept steady while the
+ * server's answer stays consistent with it, as callers compare it for equality. */
+int GetLastInputInfo(LASTINPUTINFO *info)
+{
+    static uint32_t last;
+    Display *d = X();
+    XScreenSaverInfo s;
+    uint32_t t0 = GetTickCount(), t1;
+    if (!d || !XScreenSaverQueryInfo(d, DefaultRootWindow(d), &s)) { info->dwTime = 0; return 1; }
+    t1 = GetTickCount();
+    if ((uint32_t)(last - (t0 - (uint32_t)s.idle - 5)) > t1 - t0 + 10) last = t1 - (uint32_t)s.idle;
+    info->dwTime = last;
+    return 1;
+}
+
+int CreateHardLinkW(const uint16_t *link_path, const uint16_t *existing, intptr_t security)
+{
+    char *l = to8(link_path), *e = to8(existing);
+    int ok = link(e, l) == 0;
+    free(l);
+    free(e);
+    return ok;
+}
+
+void *LocalFree(void *mem) { free(mem); return NULL; }
+
+/* shell32 */
+
+int SHQueryUserNotificationState(int *state) { *state = 5; return 0; }   /* QUNS_ACCEPTS_NOTIFICATIONS */
+intptr_t SHAppBarMessage(uint32_t msg, void *data) { return msg != 4; }   /* ABM_GETSTATE: 0 */
+
+/* powrprof: a plan whose display never turns off */
+
+uint32_t PowerGetActiveScheme(intptr_t root, void **scheme) { *scheme = calloc(1, 16); return 0; }
+uint32_t PowerReadACValueIndex(intptr_t root, void *scheme, void *sub, void *setting, uint32_t *value) { *value = 0; return 0; }
+uint32_t PowerReadDCValueIndex(intptr_t root, void *scheme, void *sub, void *setting, uint32_t *value) { *value = 0; return 0; }
+
+/* dwmapi */
+
+int DwmSetWindowAttribute(HWND h, int attribute, const void *value, int size) { return 0; }
