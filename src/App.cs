@@ -246,7 +246,7 @@ internal class App : ApplicationContext
     public void CheckPause()
     {
         Native.SHQueryUserNotificationState(out int state);
-        bool onBattery = System.Windows.Forms.SystemInformation.PowerStatus.PowerLineStatus == System.Windows.Forms.PowerLineStatus.Offline;
+        bool onBattery = Native.OnBattery();
         nint fg = Native.GetForegroundWindow();
         Native.GetWindowThreadProcessId(fg, out uint fgPid);
         // Only a maximized window of another process on the primary screen counts; this app's own

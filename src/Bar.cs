@@ -86,7 +86,7 @@ internal class Bar : Form
                 yield return Item(DateTime.Now.ToString("t"), null);
                 break;
             case "volume":
-                var volume = Item("🔊 Volume", null);
+                var volume = Item("Volume", null);
                 volume.MouseEnter += (_, _) => volume.Focus();
                 volume.MouseWheel += (_, e) =>
                 {

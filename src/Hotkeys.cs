@@ -1,7 +1,7 @@
 namespace DesktopStyler;
 
 /// <summary>Global shortcuts, Ctrl + Alt + a key, each running its action wherever it is pressed.</summary>
-internal sealed class Hotkeys : NativeWindow, IDisposable
+internal sealed class Hotkeys : Control
 {
     const uint Modifiers = 0x1 | 0x2 | 0x4000;   // MOD_ALT | MOD_CONTROL | MOD_NOREPEAT
     readonly (Keys Key, string Label, Action Run)[] keys;
@@ -12,7 +12,7 @@ internal sealed class Hotkeys : NativeWindow, IDisposable
     public Hotkeys((Keys Key, string Label, Action Run)[] keys)
     {
         this.keys = keys;
-        CreateHandle(new CreateParams());
+        CreateHandle();
         // The index is the hotkey id, so WM_HOTKEY's wParam points straight at the action.
         List = keys.Select((k, i) => ("Ctrl + Alt + " + k.Key, k.Label, Native.RegisterHotKey(Handle, i, Modifiers, (uint)k.Key))).ToList();
     }
@@ -23,9 +23,9 @@ internal sealed class Hotkeys : NativeWindow, IDisposable
         base.WndProc(ref m);
     }
 
-    public void Dispose()
+    protected override void Dispose(bool disposing)
     {
-        for (int i = 0; i < keys.Length; i++) Native.UnregisterHotKey(Handle, i);
-        DestroyHandle();
+        if (IsHandleCreated) for (int i = 0; i < keys.Length; i++) Native.UnregisterHotKey(Handle, i);
+        base.Dispose(disposing);
     }
 }

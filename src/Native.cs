@@ -24,6 +24,13 @@ static class Native
         public nint lParam;
     }
 
+    [StructLayout(LayoutKind.Sequential)]
+    public struct SYSTEM_POWER_STATUS
+    {
+        public byte ACLineStatus, BatteryFlag, BatteryLifePercent, SystemStatusFlag;
+        public int BatteryLifeTime, BatteryFullLifeTime;
+    }
+
     public delegate bool EnumWindowsProc(nint hWnd, nint lParam);
 
     [DllImport("user32.dll")] public static extern nint GetForegroundWindow();
@@ -59,6 +66,7 @@ static class Native
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
     public static extern bool CreateHardLink(string link, string existing, nint security);
     [DllImport("kernel32.dll")] public static extern nint LocalFree(nint mem);
+    [DllImport("kernel32.dll")] public static extern bool GetSystemPowerStatus(out SYSTEM_POWER_STATUS status);
 
     [DllImport("powrprof.dll")] public static extern uint PowerGetActiveScheme(nint root, out nint scheme);
     [DllImport("powrprof.dll")]
@@ -67,6 +75,9 @@ static class Native
     public static extern uint PowerReadDCValueIndex(nint root, nint scheme, ref Guid subgroup, ref Guid setting, out uint value);
 
     [DllImport("dwmapi.dll")] static extern int DwmSetWindowAttribute(nint hWnd, int attribute, ref int value, int size);
+
+    /// <summary>True on battery power: what SystemInformation.PowerStatus reads, which Mono doesn't give.</summary>
+    public static bool OnBattery() => GetSystemPowerStatus(out var status) && status.ACLineStatus == 0;
 
     /// <summary>Asks Windows 10 (20H1 and later) for a dark title bar on the window.</summary>
     public static void DarkTitleBar(nint hWnd, bool dark)

@@ -82,8 +82,7 @@ static class Screensaver
             if (LastInput() != baseline) { endedByInput = true; Application.Exit(); return; }
             // The screen-off delay depends on whether the PC runs on battery; zero or less
             // disables it, and screenOff makes the call happen once per run.
-            var after = IdleTimeouts.ScreenOffSeconds(
-                SystemInformation.PowerStatus.PowerLineStatus == PowerLineStatus.Offline);
+            var after = IdleTimeouts.ScreenOffSeconds(Native.OnBattery());
             if (!screenOff && after > 0 && IdleTimeouts.IdleSeconds() >= after)
             { screenOff = true; IdleTimeouts.TurnScreenOff(); }
         };

@@ -69,7 +69,7 @@ internal class WallpaperHost
             : Path.GetExtension(media).ToLowerInvariant() is ".mp4" or ".webm" or ".mov" or ".mkv"
                 ? $"<video id=m src=\"{url}\" autoplay muted loop playsinline></video>" : $"<img id=m src=\"{url}\">";
         string fx = isWallpaper && motions.TryGetValue(s.WallpaperMotion, out var mo)
-            ? $"#m{{animation:fx {(mo.Sec * speed).ToString(inv)}s ease-in-out infinite alternate}}@keyframes fx{{{mo.Frames}}}" : "";
+            ? $"#m{{animation:fx {(mo.Sec * speed).ToString("0.##", inv)}s ease-in-out infinite alternate}}@keyframes fx{{{mo.Frames}}}" : "";
         string overlay = o == "dim50" ? "<div style=\"position:fixed;inset:0;background:rgba(0,0,0,.5)\"></div>"
             : o is "snow" or "rain" or "glitch"
                 ? $"<canvas id=fx></canvas><script>const S={speed.ToString(inv)};{Particles}(function f(){{requestAnimationFrame(f);if(window.paused)return;g.clearRect(0,0,c.width,c.height);D['{o}']()}})()</script>"
@@ -100,7 +100,7 @@ internal class WallpaperHost
         return $$"""
             <style>#clock{display:none;position:fixed;inset:6%;align-items:{{Flex(vh[0])}};justify-content:{{Flex(vh[1])}};text-align:{{vh[1]}};font-size:calc(.834vw*{{size.ToString(CultureInfo.InvariantCulture)}});font-family:'Segoe UI',sans-serif;font-weight:200;color:#fff;text-shadow:0 .05em .3em #0008;pointer-events:none}
             #t{font-size:6em;line-height:1.1}#d{font-size:1.6em}.word #t{font-size:4em;max-width:11em}.analog #t{display:none}
-            .neon{text-shadow:0 0 .1em #fff,0 0 .35em #f0f,0 0 .8em #f0f,0 0 1.6em #80f}.neon svg{filter:drop-shadow(0 0 .4em #f0f)}</style>
+            #clock.neon{text-shadow:0 0 .1em #fff,0 0 .35em #f0f,0 0 .8em #f0f,0 0 1.6em #80f}.neon svg{filter:drop-shadow(0 0 .4em #f0f)}</style>
             <div id=clock class="{{s.ClockStyle}} {{pos}}"><div>{{face}}<div id=t></div><div id=d></div></div></div><script>
             const H24={{(s.Clock24h ? "true" : "false")}};
             if(location.search.includes('main')){const $=i=>document.getElementById(i),N='twelve one two three four five six seven eight nine ten eleven'.split(' '),M=['','five','ten','quarter','twenty','twenty-five','half'];

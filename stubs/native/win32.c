@@ -4,6 +4,8 @@
  * top-level window is a child of the root) or as a Windows with no shell or power plan would.
  */
 #include <X11/Xlib.h>
+#include <X11/Xlibint.h>
+#include <X11/extensions/XResproto.h>
 #include <X11/extensions/scrnsaver.h>
 #include <pthread.h>
 #include <stdint.h>
@@ -62,6 +64,32 @@ static unsigned char *prop(Display *d, Window w, const char *name)
         v = NULL;
     }
     return NULL;
+}
+
+/* The pid of the X client that made the window, asked of the X-Resource extension (Mono's windows
+ * carry no _NET_WM_PID). */
+static uint32_t owner_pid(Window w)
+{
+    int op, ev, er;
+    uint32_t pid = 0, value[4];
+    xXResQueryClientIdsReq *req;
+    xXResQueryClientIdsReply rep;
+    if (!XQueryExtension(dpy, XRES_NAME, &op, &ev, &er)) return 0;
+    LockDisplay(dpy);
+    GetReqExtra(XResQueryClientIds, sz_xXResClientIdSpec, req);
+    req->reqType = op;
+    req->XResReqType = X_XResQueryClientIds;
+    req->numSpecs = 1;
+    ((CARD32 *)(req + 1))[0] = w;
+    ((CARD32 *)(req + 1))[1] = X_XResLocalClientPIDMask;
+    if (_XReply(dpy, (xReply *)&rep, 0, xFalse))
+    {
+        if (rep.length == 4) { _XRead(dpy, (char *)value, 16); pid = value[3]; }
+        else _XEatDataWords(dpy, rep.length);
+    }
+    UnlockDisplay(dpy);
+    SyncHandle();
+    return pid;
 }
 
 static int to16(const unsigned char *s, uint16_t *out, int max)
@@ -124,7 +152,7 @@ uint32_t GetWindowThreadProcessId(HWND h, uint32_t *pid)
 {
     Display *d = X();
     unsigned char *v = d ? prop(d, h, "_NET_WM_PID") : NULL;
-    *pid = v ? *(unsigned long *)v : 0;
+    *pid = v ? *(unsigned long *)v : d && h ? owner_pid(h) : 0;
     if (v) XFree(v);
     return d ? 1 : 0;
 }
@@ -168,8 +196,8 @@ int GetWindowRect(HWND h, RECT *rc)
     Window c;
     int x, y;
     if (!d || !h || !XGetWindowAttributes(d, h, &a)) return 0;
-    XTranslateCoordinates(d, h, a.root, 0, 0, &x, &y, &c);
-    *rc = (RECT){ x, y, x + a.width, y + a.height };
+    XTranslateCoordinates(d, h, a.root, -a.border_width, -a.border_width, &x, &y, &c);
+    *rc = (RECT){ x, y, x + a.width + 2 * a.border_width, y + a.height + 2 * a.border_width };
     return 1;
 }
 
@@ -183,7 +211,9 @@ int MoveWindow(HWND h, int x, int y, int width, int height, int repaint)
     t = toplevel(d, h);
     XGetWindowAttributes(d, t, &ta);
     XTranslateCoordinates(d, h, t, 0, 0, &ox, &oy, &c);
-    XMoveResizeWindow(d, t, x - ox, y - oy, width + ta.width - a.width, height + ta.height - a.height);
+    /* The rectangle includes the border, as on Windows and in GetWindowRect. */
+    x += a.border_width - ta.border_width - ox, y += a.border_width - ta.border_width - oy;
+    XMoveResizeWindow(d, t, x, y, width - 2 * a.border_width + ta.width - a.width, height - 2 * a.border_width + ta.height - a.height);
     XSync(d, False);
     return 1;
 }
@@ -251,6 +281,8 @@ int CreateHardLinkW(const uint16_t *link_path, const uint16_t *existing, intptr_
 }
 
 void *LocalFree(void *mem) { free(mem); return NULL; }
+/* On mains power, no battery (BatteryFlag 128), percentages unknown. */
+int GetSystemPowerStatus(uint8_t *s) { s[0] = 1; s[1] = 128; s[2] = 255; s[3] = 0; ((int32_t *)s)[1] = ((int32_t *)s)[2] = -1; return 1; }
 
 /* shell32 */
 
