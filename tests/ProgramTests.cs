@@ -42,11 +42,12 @@ public class SettingsPageTests
         var box = new Sandbox();
         if (settings != null) box.WriteSettings(settings);
         box.Start("--test-screens 2", env);
-        // What the page sends once it has loaded; the inbox is read from the moment the page exists,
-        // so it is repeated until the program answers.
-        for (int i = 0; ; i++)
-            try { box.Send("{\"cmd\":\"perf\"}"); box.State(); return box; }
-            catch (TimeoutException) when (i < 3) { }
+        // The inbox is read from the moment the settings window has its web view, which is before
+        // it writes out the page; then what the page sends once it has loaded.
+        Sandbox.WaitUntil(() => File.Exists(Path.Combine(box.Data, "ui", "ui.html")), 30, "the settings window");
+        box.Send("{\"cmd\":\"perf\"}");
+        box.State();
+        return box;
     }
 
     static string Walls(Sandbox box)
