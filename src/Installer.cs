@@ -121,6 +121,10 @@ static class Installer
         if (!quiet && !purge)
             purge = MessageBox.Show("Also delete your Astra Desk settings?", "Astra Desk",
                 MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
+        // The last message comes before the delayed removal starts, so cmd's wait begins as this
+        // process ends.
+        if (!quiet) MessageBox.Show("Astra Desk was removed.", "Astra Desk",
+            MessageBoxButtons.OK, MessageBoxIcon.Information);
         // Can't delete our own exe while running: schedule it for after we exit.
         var doomed = new List<string>();
         if (Directory.Exists(InstallDir)) doomed.Add(InstallDir);
@@ -132,8 +136,6 @@ static class Installer
             Process.Start(new ProcessStartInfo("cmd.exe",
                 "/c timeout /t 3 /nobreak >nul & " + string.Join(" & ", doomed.Select(d => $"rmdir /s /q \"{d}\"")))
                 { CreateNoWindow = true, UseShellExecute = false });
-        if (!quiet) MessageBox.Show("Astra Desk was removed.", "Astra Desk",
-            MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 
     /// <summary>

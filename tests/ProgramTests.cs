@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 using Xunit;
 
@@ -148,6 +150,42 @@ public class SettingsPageTests
         Assert.Contains("wallpaper paused: paused by you", app.Log());
         app.Send("{\"cmd\":\"pause\"}");
         Assert.Equal(JsonValueKind.Null, app.State().GetProperty("pauseReason").ValueKind);
+    }
+
+    [Fact]
+    public void A_shortcut_key_runs_its_action()
+    {
+        using var app = Launch();
+        Process.Start("xdotool", "key ctrl+alt+b")!.WaitForExit();
+        Assert.Equal("Custom", app.State().GetProperty("taskbar").GetString());
+        Assert.Equal("Custom", app.Settings().GetProperty("TaskbarMode").GetString());
+    }
+
+    [DllImport("libX11.so.6")] static extern nint XOpenDisplay(string? name);
+    [DllImport("libX11.so.6")] static extern nint XInternAtom(nint display, string name, bool onlyIfExists);
+    [DllImport("libX11.so.6")] static extern int XChangeProperty(nint display, nint window, nint property, nint type, int format, int mode, nint[] data, int count);
+    [DllImport("libX11.so.6")] static extern int XCloseDisplay(nint display);
+
+    [Fact]
+    public void A_maximized_window_of_another_program_pauses_the_wallpaper_while_its_switch_is_on()
+    {
+        using var app = Launch(new { PauseMaximized = true });
+        var logo = Process.Start("xlogo");
+        try
+        {
+            var find = Process.Start(new ProcessStartInfo("xdotool", "search --sync --class xlogo") { UseShellExecute = false, RedirectStandardOutput = true })!;
+            var window = find.StandardOutput.ReadLine()!;
+            var d = XOpenDisplay(null);
+            XChangeProperty(d, (nint)long.Parse(window), XInternAtom(d, "_NET_WM_STATE", false), 4 /*XA_ATOM*/, 32, 0 /*PropModeReplace*/,
+                [XInternAtom(d, "_NET_WM_STATE_MAXIMIZED_VERT", false), XInternAtom(d, "_NET_WM_STATE_MAXIMIZED_HORZ", false)], 2);
+            XCloseDisplay(d);
+            Process.Start("xdotool", "windowfocus " + window)!.WaitForExit();
+            Assert.Equal("a maximized window covers the desktop", app.Next(m => m.TryGetProperty("pauseReason", out var r)
+                && r.ValueKind == JsonValueKind.String).GetProperty("pauseReason").GetString());
+            app.Send("{\"cmd\":\"perf\",\"maximized\":false}");
+            Assert.Equal(JsonValueKind.Null, app.State().GetProperty("pauseReason").ValueKind);
+        }
+        finally { logo.Kill(); }
     }
 
     [Fact]

@@ -3,10 +3,13 @@
  * of src/Native.cs, answered on the X server of $DISPLAY (a window handle is an X window id, a
  * top-level window is a child of the root) or as a Windows with no shell or power plan would.
  */
+#include <X11/Xatom.h>
 #include <X11/Xlib.h>
 #include <X11/Xlibint.h>
 #include <X11/extensions/XResproto.h>
 #include <X11/extensions/scrnsaver.h>
+#include <ctype.h>
+#include <poll.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -17,11 +20,17 @@ typedef intptr_t HWND;
 typedef struct { int32_t left, top, right, bottom; } RECT;
 typedef struct { uint32_t cbSize, dwTime; } LASTINPUTINFO;
 
-static Display *dpy;
+static Display *dpy, *keys;   /* keys: the global shortcuts' own connection */
 static XErrorHandler prev;
+static int grab_failed;
 
-/* A bad window id is the caller's mistake to answer with 0, not a reason for Xlib to exit. */
-static int onerr(Display *d, XErrorEvent *e) { return d == dpy || !prev ? 0 : prev(d, e); }
+/* A bad window id is the caller's mistake to answer with 0, not a reason for Xlib to exit; on the
+ * shortcuts' connection the error is a key that another client has grabbed. */
+static int onerr(Display *d, XErrorEvent *e)
+{
+    if (d == keys) grab_failed = 1;
+    return d == dpy || d == keys || !prev ? 0 : prev(d, e);
+}
 
 static void open_display(void) { XInitThreads(); dpy = XOpenDisplay(NULL); }
 
@@ -49,21 +58,40 @@ static Window toplevel(Display *d, Window w)
     return w;
 }
 
-/* The property on the window or its nearest ancestor that has it; XFree the result. */
-static unsigned char *prop(Display *d, Window w, const char *name)
+/* The property on the window or its nearest ancestor that has it, which *w is left at, and its length
+ * in items in *n; XFree the result. */
+static unsigned char *prop_at(Display *d, Window *w, const char *name, unsigned long *n)
 {
     Atom a = XInternAtom(d, name, False), type;
     int format;
-    unsigned long n, after;
+    unsigned long after;
     unsigned char *v = NULL;
-    for (; w && w != DefaultRootWindow(d); w = parent(d, w))
+    for (*n = 0; *w && *w != DefaultRootWindow(d); *w = parent(d, *w))
     {
-        if (XGetWindowProperty(d, w, a, 0, 1024, False, AnyPropertyType, &type, &format, &n, &after, &v) != Success) return NULL;
-        if (v && n) return v;
+        if (XGetWindowProperty(d, *w, a, 0, 1024, False, AnyPropertyType, &type, &format, n, &after, &v) != Success) return NULL;
+        if (v && *n) return v;
         if (v) XFree(v);
         v = NULL;
     }
     return NULL;
+}
+
+static unsigned char *prop(Display *d, Window w, const char *name)
+{
+    unsigned long n;
+    return prop_at(d, &w, name, &n);
+}
+
+/* Whether the window's _NET_WM_STATE (or its nearest ancestor's) holds the state; with drop set, the
+ * state is taken out of it. */
+static int wm_state(Display *d, Window w, const char *state, int drop)
+{
+    unsigned long n, i, k = 0;
+    Atom s = XInternAtom(d, state, False), *v = (Atom *)prop_at(d, &w, "_NET_WM_STATE", &n);
+    for (i = 0; v && i < n; i++) if (v[i] != s) v[k++] = v[i];
+    if (drop && k < n) XChangeProperty(d, w, XInternAtom(d, "_NET_WM_STATE", False), XA_ATOM, 32, PropModeReplace, (unsigned char *)v, k);
+    if (v) XFree(v);
+    return k < n;
 }
 
 /* The pid of the X client that made the window, asked of the X-Resource extension (Mono's windows
@@ -157,7 +185,12 @@ uint32_t GetWindowThreadProcessId(HWND h, uint32_t *pid)
     return d ? 1 : 0;
 }
 
-int IsZoomed(HWND h) { return 0; }
+int IsZoomed(HWND h)
+{
+    Display *d = X();
+    return d && h && wm_state(d, h, "_NET_WM_STATE_MAXIMIZED_VERT", 0) && wm_state(d, h, "_NET_WM_STATE_MAXIMIZED_HORZ", 0);
+}
+
 int IsIconic(HWND h) { return 0; }
 
 int IsWindowVisible(HWND h)
@@ -225,6 +258,7 @@ int ShowWindow(HWND h, int cmd)
     if (!d || !h) return 0;
     if (cmd == 0) XUnmapWindow(d, toplevel(d, h));
     else if (cmd == 1 || cmd == 5 || cmd == 9) XMapWindow(d, toplevel(d, h));
+    if (cmd == 9) wm_state(d, h, "_NET_WM_STATE_MAXIMIZED_VERT", 1), wm_state(d, h, "_NET_WM_STATE_MAXIMIZED_HORZ", 1);   /* SW_RESTORE */
     XSync(d, False);
     return was;
 }
@@ -241,8 +275,80 @@ intptr_t SendMessageTimeoutW(HWND h, uint32_t msg, intptr_t w, const uint16_t *l
     return 1;
 }
 
-int RegisterHotKey(HWND h, int id, uint32_t modifiers, uint32_t key) { return 1; }
-int UnregisterHotKey(HWND h, int id) { return 1; }
+/* Global shortcuts: each a grab of its key on the root window, on a connection of their own, whose
+ * thread posts WM_HOTKEY to the registering window when one is pressed. Mono's X11 driver takes a
+ * ClientMessage of type _SWF_PostMessageAtom as a posted message { hWnd, message, wParam, lParam }. */
+static struct { HWND h; int id; unsigned mods; KeyCode code; } hot[64];
+static int nhot;
+
+static void *hotkey_loop(void *arg)
+{
+    Atom post = XInternAtom(keys, "_SWF_PostMessageAtom", False);
+    struct pollfd p = { ConnectionNumber(keys), POLLIN };
+    XEvent e;
+    for (;;)
+    {
+        XLockDisplay(keys);
+        while (XPending(keys))
+        {
+            XNextEvent(keys, &e);
+            for (int i = 0; e.type == KeyPress && i < nhot; i++)
+                if (hot[i].code == e.xkey.keycode && hot[i].mods == (e.xkey.state & (ShiftMask | ControlMask | Mod1Mask)))
+                {
+                    XEvent m = { .xclient = { .type = ClientMessage, .window = hot[i].h, .message_type = post, .format = 32,
+                                              .data.l = { hot[i].h, 0x0312 /*WM_HOTKEY*/, hot[i].id, 0 } } };
+                    XSendEvent(keys, hot[i].h, False, NoEventMask, &m);
+                }
+        }
+        XFlush(keys);
+        XUnlockDisplay(keys);
+        poll(&p, 1, 500);   /* a key read into the queue by RegisterHotKey's sync waits at most this long */
+    }
+    return NULL;
+}
+
+static void open_keys(void)
+{
+    pthread_t t;
+    if ((keys = XOpenDisplay(NULL))) pthread_create(&t, NULL, hotkey_loop, NULL);
+}
+
+/* The modifiers are MOD_ALT, MOD_CONTROL and MOD_SHIFT; the keys are letters and digits, whose
+ * keysyms are the lower-case characters. */
+int RegisterHotKey(HWND h, int id, uint32_t modifiers, uint32_t key)
+{
+    static pthread_once_t once = PTHREAD_ONCE_INIT;
+    unsigned mods = (modifiers & 1 ? Mod1Mask : 0) | (modifiers & 2 ? ControlMask : 0) | (modifiers & 4 ? ShiftMask : 0);
+    KeyCode code;
+    if (!X()) return 0;
+    pthread_once(&once, open_keys);
+    if (!keys || !(code = XKeysymToKeycode(keys, tolower(key)))) return 0;
+    XLockDisplay(keys);
+    grab_failed = nhot == 64;
+    if (!grab_failed) XGrabKey(keys, code, mods, DefaultRootWindow(keys), False, GrabModeAsync, GrabModeAsync);
+    XSync(keys, False);
+    if (!grab_failed) hot[nhot].h = h, hot[nhot].id = id, hot[nhot].mods = mods, hot[nhot++].code = code;
+    XUnlockDisplay(keys);
+    return !grab_failed;
+}
+
+int UnregisterHotKey(HWND h, int id)
+{
+    int i, found = 0;
+    if (!keys) return 0;
+    XLockDisplay(keys);
+    for (i = nhot - 1; i >= 0; i--)
+        if (hot[i].h == h && hot[i].id == id)
+        {
+            XUngrabKey(keys, hot[i].code, hot[i].mods, DefaultRootWindow(keys));
+            hot[i] = hot[--nhot];
+            found = 1;
+        }
+    XFlush(keys);
+    XUnlockDisplay(keys);
+    return found;
+}
+
 void keybd_event(uint8_t key, uint8_t scan, uint32_t flags, intptr_t extra) {}
 int LockWorkStation(void) { return 1; }
 int SystemParametersInfoW(uint32_t action, uint32_t param, void *pv, uint32_t winIni) { return 1; }
@@ -286,7 +392,18 @@ int GetSystemPowerStatus(uint8_t *s) { s[0] = 1; s[1] = 128; s[2] = 255; s[3] = 
 
 /* shell32 */
 
-int SHQueryUserNotificationState(int *state) { *state = 5; return 0; }   /* QUNS_ACCEPTS_NOTIFICATIONS */
+/* QUNS_BUSY (2) while the focused top-level window is full screen, by its state or by covering the
+ * whole X screen; otherwise QUNS_ACCEPTS_NOTIFICATIONS (5). */
+int SHQueryUserNotificationState(int *state)
+{
+    Display *d = X();
+    HWND w = GetForegroundWindow();
+    RECT rc = { 0 };
+    if (d && w) GetWindowRect(toplevel(d, w), &rc);
+    *state = d && w && (wm_state(d, w, "_NET_WM_STATE_FULLSCREEN", 0) || (rc.left <= 0 && rc.top <= 0
+        && rc.right >= DisplayWidth(d, DefaultScreen(d)) && rc.bottom >= DisplayHeight(d, DefaultScreen(d)))) ? 2 : 5;
+    return 0;
+}
 intptr_t SHAppBarMessage(uint32_t msg, void *data) { return msg != 4; }   /* ABM_GETSTATE: 0 */
 
 /* powrprof: a plan whose display never turns off */
