@@ -105,7 +105,8 @@ internal class MainForm : Form
 
         // Every command arrives as one JSON object with a "cmd" field; a missing field in a
         // message throws and is reported back through PushState.
-        var msg = JsonDocument.Parse(json).RootElement;
+        using var doc = JsonDocument.Parse(json);
+        var msg = doc.RootElement;
         bool On() => msg.GetProperty("on").GetBoolean();
         string? Str(string key) => msg.GetProperty(key).GetString();
         List<string?> Ids(string key) => msg.GetProperty(key).EnumerateArray().Select(e => e.GetString()).ToList();

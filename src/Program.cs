@@ -51,9 +51,9 @@ static class Program
 
         if (args.Contains("--uitest"))
         {
-            // Takes the first argument after --uitest that isn't another switch, so "--uitest
+            // Takes the argument right after --uitest unless it is another switch, so "--uitest
             // --download" falls back to the uitest folder under the settings directory.
-            MainForm.UiTestDir = args.SkipWhile(a => a != "--uitest").Skip(1)
+            MainForm.UiTestDir = args.SkipWhile(a => a != "--uitest").Skip(1).Take(1)
                 .FirstOrDefault(a => !a.StartsWith("--")) ?? Path.Combine(Settings.Dir, "uitest");
             MainForm.UiTestDownload = args.Contains("--download");
         }
