@@ -10,8 +10,6 @@ using WF = System.Windows.Forms;
 
 namespace DesktopStyler
 {
-#pragma warning disable CA1416, CS8622, CS8625, CS8618
-
     static class SelfTest
     {
         /// <summary>
@@ -35,7 +33,7 @@ namespace DesktopStyler
 
             var defaults = new Settings();
             Check(defaults.BarLeft.Concat(defaults.BarCenter).Concat(defaults.BarRight)
-                    .All(id => Bar.Elements.Any(e => e.Item1 == id)), "defaults: every element id exists");
+                    .All(id => Bar.Elements.Any(e => e.Id == id)), "defaults: every element id exists");
 
             // The old "Hidden" value is expected to come back as "Custom" rather than fall back to
             // "Normal".
