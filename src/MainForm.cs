@@ -85,22 +85,22 @@ internal class MainForm : Form
 
     void OnMessage(string json)
     {
-        static string CleanKey(string? op)
+        static string CleanKey(string? key)
         {
             // Null becomes empty, which clears the stored key; a key with inner whitespace or over
             // 200 characters is refused.
-            var s = (op ?? "").Trim();
+            var s = (key ?? "").Trim();
             if (s.Length > 200 || s.Any(char.IsWhiteSpace))
                 throw new ArgumentException("That doesn't look like an API key.");
             return s;
         }
 
-        static string Pick(string? pl, string[] allowed)
+        static string Pick(string? value, string[] allowed)
         {
             // Only values from the renderer's own lists are stored, so the settings never hold an
             // option the wallpaper page cannot show.
-            if (!allowed.Contains(pl)) throw new ArgumentException("Unknown option " + pl);
-            return pl!;
+            if (!allowed.Contains(value)) throw new ArgumentException("Unknown option " + value);
+            return value!;
         }
 
         // Every command arrives as one JSON object with a "cmd" field; a missing field in a

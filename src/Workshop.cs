@@ -260,7 +260,7 @@ internal static class Workshop
             if (files.Count == 0) continue;
             var pick = Best(files);
             var pageUrl = Str(v, "url");
-            var author = v.TryGetProperty("user", out var uu) ? Str(uu, "name") : null;
+            var author = v.TryGetProperty("user", out var user) ? Str(user, "name") : null;
 
             result.Add(new Item(
                 "pexels:" + v.GetProperty("id").GetInt64(),
