@@ -5,7 +5,7 @@ namespace DesktopStyler;
 /// <summary>Settings saved on disk.</summary>
 internal class Settings
 {
-    public string TaskbarMode { get; set; } = "Normal";   // Normal | Auto | Custom
+    public string TaskbarMode { get; set; } = "Normal";   // Normal | AutoHide | Custom
 
     // The custom bar's elements, split into the three zones. Each holds element ids.
     public int BarOpacity { get; set; } = 92;
@@ -31,7 +31,7 @@ internal class Settings
     public bool PauseMaximized { get; set; } = false;
 
     // Playlist: rotate through a folder of wallpapers on a timer.
-    public string PlaylistFolder { get; set; } = "";   // blank = Steam Workshop wallpapers
+    public string PlaylistFolder { get; set; } = "";   // blank = the downloaded wallpapers
     /// <summary>
     /// Whole minutes between playlist changes; 0 or less leaves the timer stopped.
     /// </summary>
@@ -291,7 +291,7 @@ internal class App : ApplicationContext
         CheckPause();
     }
 
-    /// <summary>Where the playlist's wallpapers come from - your folder, or the Steam Workshop one.</summary>
+    /// <summary>Where the playlist's wallpapers come from - your folder, or the downloaded wallpapers' one.</summary>
     public string PlaylistFolder =>
         string.IsNullOrWhiteSpace(S.PlaylistFolder) ? Workshop.Folder : S.PlaylistFolder;
 

@@ -214,7 +214,7 @@ internal static class Web
     /// share the same one.
     /// </summary>
     private static Task<CoreWebView2Environment>? env;
-    /// <summary>One shared environment for the assistant and the site browser (started on first use).</summary>
+    /// <summary>One shared environment for the settings window, the wallpaper, the screensaver and the site browser (started on first use).</summary>
     public static Task<CoreWebView2Environment> Env() => env ??=
         CoreWebView2Environment.CreateAsync(null, System.IO.Path.Combine(Settings.Dir, "webview"));
 }
