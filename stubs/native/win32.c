@@ -163,7 +163,7 @@ HWND GetForegroundWindow(void)
     Window w = 0;
     int revert;
     if (d) XGetInputFocus(d, &w, &revert);
-    return w == PointerRoot ? 0 : w;
+    return w == PointerRoot || (d && w == DefaultRootWindow(d)) ? 0 : w;   /* the desktop: no app in front */
 }
 
 int SetForegroundWindow(HWND h)
